@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.FSharp.Compiler;
-using Microsoft.FSharp.Compiler.Interactive.Shell;
+using static Microsoft.FSharp.Compiler.Interactive.Shell;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Quotations;

@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using System.IO;
 using Microsoft.FSharp.Core;
-using Microsoft.FSharp.Compiler.Interactive.Shell;
+using static Microsoft.FSharp.Compiler.Interactive.Shell;
 using Microsoft.FSharp.Compiler.SourceCodeServices;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Collections;
@@ -100,6 +100,12 @@ namespace quickrunfs
             // paths until "quit".
             main("init");
             return 0;
+        }
+
+        public static 
+        /* string [] -> int */
+        int Main(string[] args){
+            return entry(args);
         }
 
         /// <summary>
