@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.FSharp.Compiler;
@@ -102,6 +103,14 @@ namespace quickrunfs
             internal StringBuilder sbErr;
             /* FsiEvaluationSession */
             internal FsiEvaluationSession fsiSession;
+
+            /* unit -> Fsi */
+            public Fsi(){
+                sbOut = new StringBuilder();
+                sbErr = new StringBuilder();
+                var argv = new string[] { "fsi.exe", "--noninteractive" };
+                fsiSession = FsiEvaluationSession.Create(FsiEvaluationSession.GetDefaultConfiguration(), argv, new StringReader(""), new StringWriter(sbOut), new StringWriter(sbErr), null);
+            }
 
             public 
             /* string -> unit */

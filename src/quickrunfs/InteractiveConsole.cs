@@ -118,6 +118,11 @@ namespace quickrunfs
             /* MailboxProcessor<FSharpChoice<string, AsyncReplyChannel<unit>>> */
             internal FSharpMailboxProcessor<FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>> inbox;
 
+            /* unit -> PrinterAgent */
+            public PrinterAgent(){
+                inbox = FSharpMailboxProcessor<FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>>.Start(new LoopStarter(), null);
+            }
+
             public 
             /* string -> unit */
             void WriteLine(string s){

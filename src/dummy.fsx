@@ -1,0 +1,1 @@
+// Runs once at the start, so the session is ready before the first path is read.

@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+using quickrunfs;
+
+namespace Tests
+{
+    static class Scripts
+    {
+        internal static string Write(string name, string text)
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "quickrunfs-tests");
+            Directory.CreateDirectory(directory);
+            var path = Path.Combine(directory, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+    }
+
+    public class StartTests
+    {
+        [Fact]
+        public void RunsTypedPathsUntilQuit()
+        {
+            var script = Scripts.Write("started.fsx", "printfn \"started %d\" (20 + 1)\n");
+            var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.exe"))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            using (var program = Process.Start(start))
+            {
+                program.StandardInput.WriteLine(script);
+                program.StandardInput.WriteLine("quit");
+                var output = program.StandardOutput.ReadToEnd();
+                program.WaitForExit();
+                Assert.Contains("started 21", output);
+                Assert.Equal(0, program.ExitCode);
+            }
+        }
+    }
+
+    // The tests that swap Console.Out stay in this one class, so they never run in parallel.
+    public class ConsoleTests
+    {
+        [Fact]
+        public void ALaterScriptSeesAnEarlierOnesDefinitions()
+        {
+            var first = Scripts.Write("first.fsx", "let x = 21\nprintfn \"hello %d\" (x * 2)\n");
+            var second = Scripts.Write("second.fsx", "printfn \"from first: %d\" First.x\n");
+            Assert.Equal("hello 42" + Environment.NewLine, InteractiveConsole.evalScript(InteractiveConsole.fsi, first));
+            Assert.Equal("from first: 21" + Environment.NewLine, InteractiveConsole.evalScript(InteractiveConsole.fsi, second));
+        }
+
+        [Fact]
+        public void QuitReturnsOnceEveryPostedLineIsWrittenInOrder()
+        {
+            var lines = Enumerable.Range(0, 50).Select(i => "line " + i).ToArray();
+            var original = Console.Out;
+            var written = new StringWriter();
+            Console.SetOut(written);
+            try
+            {
+                var printer = new InteractiveConsole.PrinterAgent();
+                foreach (var line in lines)
+                {
+                    printer.WriteLine(line);
+                }
+                printer.Quit();
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+            Assert.Equal(string.Join(Environment.NewLine, lines) + Environment.NewLine, written.ToString());
+        }
+    }
+}
