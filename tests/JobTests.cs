@@ -22,7 +22,7 @@ namespace Tests
     public class StartTests
     {
         [Fact]
-        public void RunsTypedPathsUntilQuit()
+        public void RunsTypedPathsPastAWrongOneUntilQuit()
         {
             var script = Scripts.Write("started.fsx", "printfn \"started %d\" (20 + 1)\n");
             var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.exe"))
@@ -33,11 +33,13 @@ namespace Tests
             };
             using (var program = Process.Start(start))
             {
+                program.StandardInput.WriteLine(script + ".missing");
                 program.StandardInput.WriteLine(script);
                 program.StandardInput.WriteLine("quit");
                 var output = program.StandardOutput.ReadToEnd();
                 program.WaitForExit();
-                Assert.Contains("started 21", output);
+                var wrongPath = output.IndexOf("interactive error error:FS0078");
+                Assert.True(wrongPath >= 0 && wrongPath < output.IndexOf("started 21"), output);
                 Assert.Equal(0, program.ExitCode);
             }
         }
@@ -53,6 +55,17 @@ namespace Tests
             var second = Scripts.Write("second.fsx", "printfn \"from first: %d\" First.x\n");
             Assert.Equal("hello 42" + Environment.NewLine, InteractiveConsole.evalScript(InteractiveConsole.fsi, first));
             Assert.Equal("from first: 21" + Environment.NewLine, InteractiveConsole.evalScript(InteractiveConsole.fsi, second));
+        }
+
+        [Fact]
+        public void AFailedScriptReportsItsFailureAndEachDiagnosticInSortedOrder()
+        {
+            var failed = Scripts.Write("failed.fsx", "let ok = 1\nlet y : int = \"no\"\nlet z : string = 2\n");
+            var report = InteractiveConsole.evalScript(InteractiveConsole.fsi, failed);
+            Assert.StartsWith("Operation could not be completed due to earlier error", report);
+            var second = report.IndexOf("(2-14) typecheck error error:FS0001\nThis expression was expected to have type\n    int");
+            var third = report.IndexOf("(3-17) typecheck error error:FS0001\nThis expression was expected to have type\n    string");
+            Assert.True(0 < second && second < third, report);
         }
 
         [Fact]

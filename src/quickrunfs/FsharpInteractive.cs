@@ -42,8 +42,7 @@ namespace quickrunfs
             {
                 severity = "error";
             }
-            // StartLineAlternate is 1-based, so line 3 is shown as 2.
-            var line = w.StartLineAlternate - 1;
+            var line = w.StartLineAlternate;
             var column = w.StartColumn;
             var position = "(" + line.ToString(CultureInfo.InvariantCulture) + "-" + column.ToString(CultureInfo.InvariantCulture) + ")";
             var header = position + " " + w.Subcategory + " " + severity + " " + "error:";
