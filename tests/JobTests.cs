@@ -21,17 +21,21 @@ namespace Tests
 
     public class StartTests
     {
-        [Fact]
-        public void RunsTypedPathsPastAWrongOneUntilQuit()
+        static Process Start()
         {
-            var script = Scripts.Write("started.fsx", "printfn \"started %d\" (20 + 1)\n");
-            var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.exe"))
+            return Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.exe"))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
-            };
-            using (var program = Process.Start(start))
+            });
+        }
+
+        [Fact]
+        public void RunsTypedPathsPastAWrongOneUntilQuit()
+        {
+            var script = Scripts.Write("started.fsx", "printfn \"started %d\" (20 + 1)\n");
+            using (var program = Start())
             {
                 program.StandardInput.WriteLine(script + ".missing");
                 program.StandardInput.WriteLine(script);
@@ -40,6 +44,26 @@ namespace Tests
                 program.WaitForExit();
                 var wrongPath = output.IndexOf("interactive error error:FS0078");
                 Assert.True(wrongPath >= 0 && wrongPath < output.IndexOf("started 21"), output);
+                Assert.Equal(0, program.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void EndOfInputEndsTheRunLikeQuit()
+        {
+            var script = Scripts.Write("last.fsx", "printfn \"last\"\n");
+            using (var program = Start())
+            {
+                program.StandardInput.WriteLine(script);
+                program.StandardInput.Close();
+                var output = program.StandardOutput.ReadToEndAsync();
+                var exited = program.WaitForExit(60000);
+                if (!exited)
+                {
+                    program.Kill();
+                }
+                Assert.True(exited, "still running after its input ended");
+                Assert.Equal(Environment.NewLine + "last" + Environment.NewLine + Environment.NewLine, output.Result);
                 Assert.Equal(0, program.ExitCode);
             }
         }

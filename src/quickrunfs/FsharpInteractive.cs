@@ -138,9 +138,9 @@ namespace quickrunfs
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    System.Console.Out.WriteLine("abcabc");
+                    System.Console.Out.WriteLine(e.Message);
                 }
             }
         }

@@ -49,9 +49,9 @@ namespace quickrunfs
             bool flag = true;
             while (flag)
             {
-                // The match is exact and case-sensitive. It waits for the printer to drain, then
-                // leaves the loop.
-                if (string.Equals(fp, "quit"))
+                // The match is exact and case-sensitive; the end of input counts as quit. It waits
+                // for the printer to drain, then leaves the loop.
+                if (fp == null || string.Equals(fp, "quit"))
                 {
                     agent.Quit();
                     flag = false;
