@@ -131,8 +131,8 @@ namespace quickrunfs
                         var messages = ArrayModule.Map(FSharpFunc<FSharpErrorInfo, string>.FromConverter(FormatError), errors);
                         // Sorting before Distinct drops duplicate messages and gives a stable
                         // order.
-                        var matn = ArrayModule.Distinct(ArrayModule.Sort(messages));
-                        foreach (var line in matn)
+                        var distinctMessages = ArrayModule.Distinct(ArrayModule.Sort(messages));
+                        foreach (var line in distinctMessages)
                         {
                             System.Console.Out.WriteLine(line);
                         }

@@ -46,15 +46,15 @@ namespace quickrunfs
         public static 
         /* string -> unit */
         void main(string fp){
-            bool flag = true;
-            while (flag)
+            bool running = true;
+            while (running)
             {
                 // The match is exact and case-sensitive; the end of input counts as quit. It waits
                 // for the printer to drain, then leaves the loop.
                 if (fp == null || string.Equals(fp, "quit"))
                 {
                     agent.Quit();
-                    flag = false;
+                    running = false;
                 }
                 else
                 {
