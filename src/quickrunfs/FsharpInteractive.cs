@@ -124,9 +124,9 @@ namespace quickrunfs
                     sbOut.Clear();
                     sbErr.Clear();
                     // Only a failed evaluation prints. Success writes nothing here.
-                    if ((outcome as FSharpChoice<Unit, Exception>.Choice2Of2) != null)
+                    if (outcome is FSharpChoice<Unit, Exception>.Choice2Of2 failed)
                     {
-                        var failure = ((FSharpChoice<Unit, Exception>.Choice2Of2)outcome).Item;
+                        var failure = failed.Item;
                         System.Console.Out.WriteLine(failure.Message + "\n");
                         var messages = ArrayModule.Map(FSharpFunc<FSharpErrorInfo, string>.FromConverter(FormatError), errors);
                         // Sorting before Distinct drops duplicate messages and gives a stable

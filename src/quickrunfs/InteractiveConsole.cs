@@ -88,7 +88,6 @@ namespace quickrunfs
                     }
                 }
             }
-            return;
         }
 
         [EntryPoint]
@@ -185,19 +184,17 @@ namespace quickrunfs
 
             /* FSharpChoice<string, AsyncReplyChannel<unit>> -> Async<unit> */
             public override FSharpAsync<Unit> Invoke(FSharpChoice<string, FSharpAsyncReplyChannel<Unit>> message){
-                FSharpAsyncReplyChannel<Unit> ch;
                 // A Choice2Of2 message means quit. Replying releases the caller blocked in Quit,
                 // and returning Zero instead of looping ends the receive loop.
-                if ((message as FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>.Choice2Of2) != null)
+                if (message is FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>.Choice2Of2 quit)
                 {
-                    ch = ((FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>.Choice2Of2)message).Item;
+                    var ch = quit.Item;
                     ch.Reply(null);
                     return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 else
                 {
-                    string str;
-                    str = ((FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>.Choice1Of2)message).Item;
+                    var str = ((FSharpChoice<string, FSharpAsyncReplyChannel<Unit>>.Choice1Of2)message).Item;
                     System.Console.Out.WriteLine(str);
                     // Recursing back into ReceiveLoop takes the next message only after this one
                     // is written, so lines print one at a time in posting order.
